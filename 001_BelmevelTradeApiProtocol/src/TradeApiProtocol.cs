@@ -5,14 +5,19 @@ namespace Belmevel.TradeApiProtocol
     public enum ExchangeType
     {
         SZ, //深圳
-        SH //上海
+        SH, //上海
+        Shenzhen = SZ,
+        Shanghai = SH,
     };
 
     public enum MDSourceType
     {
         Qq,
         Insight,
-        Tora
+        Tora,
+        MDSourceQq = Qq,
+        MDSourceInsight = Insight,
+        MDSourceTora = Tora,
     };
 
     //交易 实例类型
@@ -21,6 +26,8 @@ namespace Belmevel.TradeApiProtocol
         Unknown,
         Tora,
         Iwin,
+        None = Unknown,
+        ToraStp = Tora,
     };
 
     //帐户类型
@@ -55,6 +62,23 @@ namespace Belmevel.TradeApiProtocol
         NormalSell2CloseYesterday,
         NormalBuy2CloseToday,
         NormalSell2CloseToday,
+        ETFSubscribe,
+        ETFRedeem,
+        ETFPurchase,
+        OTCRedeem,
+        CreditCashOpen,
+        FundSubscription,
+        None = Unknown,
+        Buy = NormalBuy2Open,
+        Sell = NormalSell2Close,
+        CreditBuy = CreditBuy2Open,
+        CreditMarginOpen = CreditBuy2Open,
+        Short = CreditSell2Open,
+        SellShort = CreditSell2Open,
+        BorrowSell = CreditSell2Open,
+        BuyCover = CreditBuy2Close,
+        IPOBuy = NormalIpoStrike,
+        PrivatePlacementBuy = NormalRationed,
     };
 
     public enum OrderStatusType
@@ -67,7 +91,14 @@ namespace Belmevel.TradeApiProtocol
         InCanceling,
         Completed,
         Canceled,
-        Error
+        Error,
+        Submitted = InsertSubmitted,
+        Received = InsertInProcessing,
+        Accepted = InsertAccepted,
+        Queued = Ongoing,
+        PartTraded = Ongoing,
+        ReceiveSucceed = Completed,
+        Rejected = Canceled,
     }
 
     //订单类型
@@ -80,6 +111,8 @@ namespace Belmevel.TradeApiProtocol
         ShSzBestPrice, // 上海、深圳最优5档剩余撤销
         SzAllPrice, // 全额即时或撤销
         ShBestLimitPrice, // 上海最优 5档即时成交剩余转限价
+        None,
+        Fixed = ShSzLimitPrice,
     };
 
 
@@ -106,7 +139,15 @@ namespace Belmevel.TradeApiProtocol
         /// InvalidOperation is pinned at 20 and InvalidParameter follows at 21.
         /// </summary>
         InvalidOperation = 20, // 不合法的操作（适配器未准备好）
-        InvalidParameter // 不合法的参数
+        InvalidParameter, // 不合法的参数
+        SubmitOrderFail, // 委托提交失败
+        CancelOrderFail, // 撤单提交失败
+        OrderNotExists, // 委托不存在
+        OrderNotFound, // 找不到委托所在的账户
+        Success = OK,
+        NotSupportOrderSide = InvalidOrderSide,
+        InvalidLocalId = InvalidOrderLocalId,
+        OrderSettled = CanNotCancelOrder,
     };
 
     public class TransactionErrorInfo

@@ -1,4 +1,5 @@
 using Belmevel.BaseLib;
+using Belmevel.TradeApiProtocol;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -113,8 +114,8 @@ namespace Belmevel.TradeClient
             {
                 if (!tradeAccountDict_.ContainsKey(accountId))
                 {
-                    TradeAccount account = new TradeAccount();
                     var accountConfig = configCenter.GetTradeAccountConfig(accountId);
+                    TradeAccount account = accountConfig?.AccountInformation.AccountType == ClientAccountType.Credit ? new CreditTradeAccount() : new TradeAccount();
                     if(accountConfig == null)
                     {
                         // A missing config aborts the whole startup, even if other accounts would

@@ -356,7 +356,7 @@ namespace Belmevel.TradeClient {
                 if (mdSouceType_ == MDSourceType.MDSourceInsight)
                 {
                     InsightSpecificInstrumentField reqField = new InsightSpecificInstrumentField();
-                    reqField.InstrumentID = instrumentId;
+                    reqField.InstrumentID = instrumentId.Substring(0, 6);
                     reqField.ExchangeID = szExchangeId;
 
                     insightMdHandler.UnsubscribeMarketData(reqField);
@@ -364,7 +364,7 @@ namespace Belmevel.TradeClient {
                 else if (mdSouceType_ == MDSourceType.MDSourceTora)
                 {
                     ToraSpecificInstrumentField reqField = new ToraSpecificInstrumentField();
-                    reqField.InstrumentID = instrumentId;
+                    reqField.InstrumentID = instrumentId.Substring(0, 6);
                     reqField.ExchangeID = szExchangeId;
                     toraMdHandler.UnsubscribeMarketData(reqField);
                 }

@@ -815,6 +815,7 @@ namespace Belmevel.TradeClient
             {
                 availableCash_ = accountInfo.AvailableCash;
                 frozenCash_ = accountInfo.FrozenCash;
+                balance_ = accountInfo.Balance;
                 logger_.Trace($"{nameof(TradeAccount)}|{nameof(RefreshBalance)}|{accountId_}: update cash => {availableCash_}");
                 return true;
             }

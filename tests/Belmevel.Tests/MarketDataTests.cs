@@ -1,0 +1,143 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Belmevel.BaseLib;
+using Belmevel.TradeApiProtocol;
+using Belmevel.TradeClient;
+using Xunit;
+
+namespace Belmevel.Tests
+{
+    [Collection("server")]
+    public class MarketDataTests
+    {
+        private readonly MarketDataHandler handler_ = MarketDataHandler.Instance;
+        private int tickCount_;
+
+        private void Start(string mdSourceName)
+        {
+            ConfigCenter.Instance.PreferenceConfigSection.MdSourceName = mdSourceName;
+            handler_.Init();
+            Assert.Equal(MarketDataHandler.MdStatus.kOK, handler_.MdWorkingStatus);
+            handler_.Start();
+            handler_.TickDataUpdated += OnTick;
+        }
+
+        private void Stop()
+        {
+            handler_.TickDataUpdated -= OnTick;
+            handler_.Stop();
+        }
+
+        private void OnTick(TickData tick)
+        {
+            if (tick.InstrumentId == "600000.SH")
+            {
+                Interlocked.Increment(ref tickCount_);
+            }
+        }
+
+        /// <summary>
+        /// Ticks arrive while subscribed and stop after the unsubscribe.
+        /// </summary>
+        private void SubscribeShowsTicksUntilUnsubscribed(string expectedName)
+        {
+            handler_.SubscribeMarketData("600000.SH");
+            ServerFixture.WaitFor(() => tickCount_ > 0);
+            var tick = handler_.GetLastTickData("600000.SH");
+            Assert.Equal(expectedName, tick.InstrumentName);
+            Assert.Equal(10.0, tick.LastPrice);
+            Assert.Equal(9.99, tick.BidPrice1);
+            Assert.Equal(12000, tick.BidVolume1);
+            Assert.Equal(10.89, tick.UpperLimitPrice);
+
+            handler_.UnSubscribeMarketData("600000.SH");
+            Thread.Sleep(1500);
+            var count = tickCount_;
+            Thread.Sleep(2500);
+            Assert.Equal(count, tickCount_);
+        }
+
+        [Fact]
+        public void WebQuotes()
+        {
+            Start("qq");
+            try
+            {
+                SubscribeShowsTicksUntilUnsubscribed("浦发银行");
+            }
+            finally
+            {
+                Stop();
+            }
+        }
+
+        [Fact]
+        public void InsightFeed()
+        {
+            Start("insight");
+            try
+            {
+                SubscribeShowsTicksUntilUnsubscribed("");
+            }
+            finally
+            {
+                Stop();
+            }
+        }
+
+        [Fact]
+        public void ToraFeedAndItsWrongPassword()
+        {
+            var detailInfo = ConfigCenter.Instance.ToraMdAccountConfigList[0].AccountInformation.DetailInfo;
+            ConfigCenter.Instance.ToraMdAccountConfigList[0].AccountInformation.DetailInfo = detailInfo.Replace("tora-md-pass", "wrong");
+            ConfigCenter.Instance.PreferenceConfigSection.MdSourceName = "tora";
+            handler_.Init();
+            ConfigCenter.Instance.ToraMdAccountConfigList[0].AccountInformation.DetailInfo = detailInfo;
+            Assert.Equal(MarketDataHandler.MdStatus.kFailed, handler_.MdWorkingStatus);
+            Assert.Equal("用户名或密码错误", handler_.InitErrorMessage);
+
+            Start("tora");
+            try
+            {
+                SubscribeShowsTicksUntilUnsubscribed("浦发银行");
+            }
+            finally
+            {
+                Stop();
+            }
+        }
+
+        [Fact]
+        public void SecondSubscriberKeepsTheFeed()
+        {
+            Start("insight");
+            try
+            {
+                handler_.SubscribeMarketData("600000.SH");
+                handler_.SubscribeMarketData("600000.SH");
+                handler_.UnSubscribeMarketData("600000.SH");
+                Thread.Sleep(500);
+                var count = tickCount_;
+                ServerFixture.WaitFor(() => tickCount_ > count + 1);
+                handler_.UnSubscribeMarketData("600000.SH");
+            }
+            finally
+            {
+                Stop();
+            }
+        }
+
+        [Fact]
+        public async Task WebQuoteBatchSkipsUnknownCode()
+        {
+            var tickList = await new TencentQuoteHandler().GetHttpQuotesAsync(new List<string> { "600000.SH", "600999.SH" });
+            var tick = Assert.Single(tickList);
+            Assert.Equal("600000.SH", tick.InstrumentId);
+            Assert.Equal("浦发银行", tick.InstrumentName);
+            Assert.Equal(9.9, tick.PreClosePrice);
+            Assert.Equal(9000, tick.AskVolume1);
+            Assert.Equal(8.91, tick.LowerLimitPrice);
+        }
+    }
+}
