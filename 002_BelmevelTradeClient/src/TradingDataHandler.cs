@@ -56,12 +56,12 @@ namespace Belmevel.TradeClient
             return ConfigCenter.Instance.PreferenceConfigSection.TradingDate.ToString("yyyyMMdd");
         }
 
-        public static string GetTradingDataFilePath()
+        private static string GetTradingDataFilePath()
         {
             return Path.Combine(GetDataDirectoryPath(), $"trading_{GetTradingDate()}.json");
         }
 
-        public static string GetTaskFilePath()
+        private static string GetTaskFilePath()
         {
             return Path.Combine(GetDataDirectoryPath(), $"task_{GetTradingDate()}.json");
         }
@@ -169,24 +169,24 @@ namespace Belmevel.TradeClient
         /// <param name="force">为true强制保存（不考虑时间）</param>
         public void SaveTradingData(bool force)
         {
-            string text;
-            lock (lock_)
-            {
-                if (!force && (DateTime.Now - lastSaveTime_).TotalSeconds < MinSaveIntervalSeconds)
-                {
-                    return;
-                }
-                lastSaveTime_ = DateTime.Now;
-                text = JsonConvert.SerializeObject(new TradingData
-                {
-                    LastLocalId = lastLocalId_,
-                    IssuedLocalIdSet = issuedLocalIdSet_,
-                    OrderInformationList = orderInformationDict_.Values.ToList(),
-                    T0TaskList = t0TaskList_,
-                });
-            }
             try
             {
+                string text;
+                lock (lock_)
+                {
+                    if (!force && (DateTime.Now - lastSaveTime_).TotalSeconds < MinSaveIntervalSeconds)
+                    {
+                        return;
+                    }
+                    lastSaveTime_ = DateTime.Now;
+                    text = JsonConvert.SerializeObject(new TradingData
+                    {
+                        LastLocalId = lastLocalId_,
+                        IssuedLocalIdSet = issuedLocalIdSet_,
+                        OrderInformationList = orderInformationDict_.Values.ToList(),
+                        T0TaskList = t0TaskList_,
+                    });
+                }
                 Directory.CreateDirectory(GetDataDirectoryPath());
                 File.WriteAllText(GetTradingDataFilePath(), text);
             }

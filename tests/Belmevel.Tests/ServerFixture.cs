@@ -53,6 +53,14 @@ namespace Belmevel.Tests
             return account;
         }
 
+        /// <summary>
+        /// A file of the tests' trading date under data/.
+        /// </summary>
+        public static string DataFilePath(string prefix)
+        {
+            return Path.Combine(Environment.CurrentDirectory, "data", $"{prefix}_20261214.json");
+        }
+
         public static void WaitFor(Func<bool> condition)
         {
             for (var i = 0; i < 100 && !condition(); i++)

@@ -109,7 +109,7 @@ namespace Belmevel.Tests
             var handler = TradingDataHandler.Instance;
             handler.SaveTradingData(true);
             var task = new T0TaskRecord { BrokerName = "demo", AccountNo = "40001", InstrumentId = "600000.SH", Direction = "b", TaskVolume = 300, StrategyName = "overnight" };
-            File.WriteAllText(TradingDataHandler.GetTaskFilePath(), JsonConvert.SerializeObject(new[] { task }));
+            File.WriteAllText(ServerFixture.DataFilePath("task"), JsonConvert.SerializeObject(new[] { task }));
             ConfigCenter.Instance.IsTaskMode = true;
             try
             {
@@ -126,7 +126,7 @@ namespace Belmevel.Tests
             finally
             {
                 ConfigCenter.Instance.IsTaskMode = false;
-                File.Delete(TradingDataHandler.GetTaskFilePath());
+                File.Delete(ServerFixture.DataFilePath("task"));
                 handler.SaveTradingData(true);
                 handler.InitTraderEnv();
             }

@@ -35,7 +35,7 @@ namespace Belmevel.Tests
             ConfigCenter.Instance.IsTaskMode = true;
             try
             {
-                Assert.False(File.Exists(TradingDataHandler.GetTaskFilePath()));
+                Assert.False(File.Exists(ServerFixture.DataFilePath("task")));
                 Assert.Null(AccountCenter.Instance.Init());
             }
             finally
@@ -50,9 +50,9 @@ namespace Belmevel.Tests
             handler_.SaveTradingData(true);
             var localId = handler_.FetchLocalId();
             handler_.SaveTradingData(false);
-            Assert.True((int)JObject.Parse(File.ReadAllText(TradingDataHandler.GetTradingDataFilePath()))["LastLocalId"] < localId);
+            Assert.True((int)JObject.Parse(File.ReadAllText(ServerFixture.DataFilePath("trading")))["LastLocalId"] < localId);
             handler_.SaveTradingData(true);
-            Assert.Equal(localId, (int)JObject.Parse(File.ReadAllText(TradingDataHandler.GetTradingDataFilePath()))["LastLocalId"]);
+            Assert.Equal(localId, (int)JObject.Parse(File.ReadAllText(ServerFixture.DataFilePath("trading")))["LastLocalId"]);
         }
     }
 }
