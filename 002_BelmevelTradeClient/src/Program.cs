@@ -50,11 +50,7 @@ namespace Belmevel.TradeClient
             mdHandler.TickDataUpdated += tick => Console.WriteLine($"tick {tick.InstrumentId} {tick.InstrumentName} last {tick.LastPrice}"
                 + $" bid1 {tick.BidPrice1}x{tick.BidVolume1} ask1 {tick.AskPrice1}x{tick.AskVolume1} upper {tick.UpperLimitPrice} lower {tick.LowerLimitPrice}");
 
-            var accountList = AccountCenter.Instance.GetAllTradeAccounts();
-            if (AccountCenter.Instance.GetComboTradeAccount() != null)
-            {
-                accountList.Add(AccountCenter.Instance.GetComboTradeAccount());
-            }
+            var accountList = GetAccountList();
             foreach (var account in accountList)
             {
                 account.AccountUpdated += (accountId, updatedDataDict) => Console.WriteLine($"event AccountUpdated {accountId}: {string.Join(", ", updatedDataDict.Keys)}");
@@ -92,6 +88,14 @@ namespace Belmevel.TradeClient
             return 0;
         }
 
+        /// <summary>
+        /// Every account, the combo's included when combo mode is on.
+        /// </summary>
+        private static List<TradeAccount> GetAccountList()
+        {
+            return AccountCenter.Instance.GetAllTradeAccounts().Append(AccountCenter.Instance.GetComboTradeAccount()).Where(account => account != null).ToList();
+        }
+
         private static TradeAccount FindAccount(string accountId)
         {
             return accountId == AccountCenter.Instance.GetComboAccountId() ? AccountCenter.Instance.GetComboTradeAccount() : AccountCenter.Instance.GetTradeAccount(accountId);
@@ -125,7 +129,7 @@ namespace Belmevel.TradeClient
             switch (words[0])
             {
                 case "accounts":
-                    foreach (var item in AccountCenter.Instance.GetAllTradeAccounts().Append(AccountCenter.Instance.GetComboTradeAccount()).Where(item => item != null))
+                    foreach (var item in GetAccountList())
                     {
                         Console.WriteLine($"{item.AccountId} {item.Desc} cash {item.AvailableCash:F2} frozen {item.FrozenCash:F2} balance {item.Balance:F2}"
                             + $" marketcap {item.MarketCap:F2} t0profit {item.T0Profit:F2} floating {item.FloatingProfit:F2} total {item.TotalAsset:F2}");
