@@ -1,6 +1,6 @@
 // Shared by the stand-ins for the market-data vendors' wrappers (InsightCLR, ToraCLR): the login
 // and tick requests to the market-data front of the stand-in server (stubs/StandInServer), and the
-// polling of the subscribed instruments' ticks about once a second.
+// polling of the subscribed instruments' ticks about once a second, once the front accepted the login.
 using System;
 using System.Collections.Concurrent;
 using System.Net.Http;
@@ -19,6 +19,7 @@ namespace Belmevel.Stubs
         private readonly Timer timer_;
         private readonly object pollLock_ = new object();
         private string address_;
+        private bool loggedIn_;
 
         public MdFrontClient(Action<JObject> onTick)
         {
@@ -32,6 +33,7 @@ namespace Belmevel.Stubs
         public string Connect(string address)
         {
             address_ = address;
+            loggedIn_ = false;
             try
             {
                 httpClient_.GetAsync(address_).GetAwaiter().GetResult().Dispose();
@@ -52,7 +54,9 @@ namespace Belmevel.Stubs
             {
                 var body = new StringContent(JsonConvert.SerializeObject(new { UserID = userId, Password = password }), Encoding.UTF8, "application/json");
                 var answer = JObject.Parse(httpClient_.PostAsync($"{address_}/md/login", body).GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult());
-                return (string)answer["error"];
+                var error = (string)answer["error"];
+                loggedIn_ = error == null;
+                return error;
             }
             catch (Exception ex)
             {
@@ -78,7 +82,7 @@ namespace Belmevel.Stubs
 
         private void Poll()
         {
-            if (address_ == null || !Monitor.TryEnter(pollLock_))
+            if (!loggedIn_ || !Monitor.TryEnter(pollLock_))
             {
                 return;
             }

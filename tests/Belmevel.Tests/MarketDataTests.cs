@@ -1,9 +1,12 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Belmevel.BaseLib;
 using Belmevel.TradeApiProtocol;
 using Belmevel.TradeClient;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Belmevel.Tests
@@ -96,6 +99,12 @@ namespace Belmevel.Tests
             ConfigCenter.Instance.ToraMdAccountConfigList[0].AccountInformation.DetailInfo = detailInfo;
             Assert.Equal(MarketDataHandler.MdStatus.kFailed, handler_.MdWorkingStatus);
             Assert.Equal("用户名或密码错误", handler_.InitErrorMessage);
+            handler_.TickDataUpdated += OnTick;
+            handler_.SubscribeMarketData("600000.SH");
+            Thread.Sleep(2000);
+            handler_.UnSubscribeMarketData("600000.SH");
+            handler_.TickDataUpdated -= OnTick;
+            Assert.Equal(0, tickCount_);
 
             Start("tora");
             try
@@ -106,6 +115,28 @@ namespace Belmevel.Tests
             {
                 Stop();
             }
+        }
+
+        /// <summary>
+        /// Stop writes the trading date's cache under data/md, and Init reads that file back.
+        /// </summary>
+        [Fact]
+        public void MdCacheKeepsTicksOfTheTradingDate()
+        {
+            Start("insight");
+            handler_.SubscribeMarketData("600000.SH");
+            ServerFixture.WaitFor(() => tickCount_ > 0);
+            handler_.UnSubscribeMarketData("600000.SH");
+            Stop();
+
+            var cachePath = Path.Combine(Environment.CurrentDirectory, "data", "md", "20261214.txt");
+            var cache = JObject.Parse(File.ReadAllText(cachePath));
+            Assert.Equal(10.0, (double)cache["600000.SH"]["LastPrice"]);
+            cache["600999.SH"] = JObject.FromObject(new TickData { InstrumentId = "600999.SH", LastPrice = 5.5 });
+            File.WriteAllText(cachePath, cache.ToString());
+            ConfigCenter.Instance.PreferenceConfigSection.MdSourceName = "qq";
+            handler_.Init();
+            Assert.Equal(5.5, handler_.GetLastTickData("600999.SH").LastPrice);
         }
 
         [Fact]
