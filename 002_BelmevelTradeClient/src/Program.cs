@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -22,11 +23,11 @@ namespace Belmevel.TradeClient
         public static int Main(string[] args)
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            ConfigCenter.Instance.Load(args.Length > 0 ? args[0] : "config.json");
 
             List<string> accountIdList;
             try
             {
+                ConfigCenter.Instance.Load(args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "config.json"));
                 accountIdList = AccountCenter.Instance.Init();
             }
             catch (Exception ex)

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Belmevel.BaseLib;
 using Belmevel.TradeApiProtocol;
 using Belmevel.TradeClient;
@@ -86,6 +87,21 @@ namespace Belmevel.Tests
             var volumes = ComboInsert(OrderSideType.Sell, "000001.SZ", 13.0, 1550, 2);
             Assert.Equal(new List<int> { 1050 }, volumes[0]);
             Assert.Equal(new List<int> { 500 }, volumes[1]);
+        }
+
+        [Fact]
+        public void UnreadableSettingsEndTheStart()
+        {
+            Assert.Equal(1, Program.Main(new[] { "no-such.json" }));
+        }
+
+        /// <summary>
+        /// The status host is reached through the tests' proxy, whose stand-in server answers 404.
+        /// </summary>
+        [Fact]
+        public async Task StatusCheckPassesWhenTheHostFails()
+        {
+            Assert.True(await AccountCenter.NeverDie());
         }
 
         [Fact]
