@@ -262,12 +262,12 @@ namespace Belmevel.TradeClient
             SaveTradingData(true);
             comboTradeAccount_ = null;
 
-            // tradeAccountList_ is not cleared here, so a later Init adds to the old list.
             foreach (var tradeAccount in tradeAccountDict_.Values)
             {
                 tradeAccount.Release();
             }
             tradeAccountDict_.Clear();
+            tradeAccountList_.Clear();
         }
     }
 }

@@ -338,7 +338,8 @@ namespace Belmevel.TradeClient
 
         /// <summary>
         /// Splits the order across sub-accounts and submits each share on a background task. It
-        /// always reports Success, whatever happens to the individual sub-orders.
+        /// waits for them and reports the first failed sub-order, or InvalidOrderVolume when no
+        /// share was sent.
         /// </summary>
         public override InsertOrderResult InsertOrder(InsertOrderField param)
         {
@@ -377,6 +378,8 @@ namespace Belmevel.TradeClient
             int minVolume = Utils.GetMinimumOrderVolume(param.InstrumentId);
 
             OrderSideType side = param.OrderSide;
+            List<Task> subOrderTaskList = new List<Task>();
+            ConcurrentBag<InsertOrderResult> subResultBag = new ConcurrentBag<InsertOrderResult>();
 
             foreach (KeyValuePair<string, List<int>> kv in applyDict)
             {
@@ -485,7 +488,7 @@ namespace Belmevel.TradeClient
                         {
                             // The volume is captured before applyVolume is reduced, so each task
                             // submits its own share.
-                            Task.Run(() =>
+                            subOrderTaskList.Add(Task.Run(() =>
                             {
                                 PreferenceConfig config = ConfigCenter.Instance.PreferenceConfigSection;
                                 if (config.EnableAutoSplitOrder && Order.CheckCanSplitOrder(param.OrderSide)
@@ -497,39 +500,39 @@ namespace Belmevel.TradeClient
                                     // 300, 300 and 100.
                                     while (tmpOrderVolume - config.AutoSplitOrderNumber >= minVolume)
                                     {
-                                        account.InsertOrder(new InsertOrderField()
+                                        subResultBag.Add(account.InsertOrder(new InsertOrderField()
                                         {
                                             InstrumentId = param.InstrumentId,
                                             OrderSide = param.OrderSide,
                                             Price = param.Price,
                                             Volume = config.AutoSplitOrderNumber
-                                        });
+                                        }));
 
                                         tmpOrderVolume -= config.AutoSplitOrderNumber;
                                     }
 
                                     if (tmpOrderVolume > 0)
                                     {
-                                        account.InsertOrder(new InsertOrderField()
+                                        subResultBag.Add(account.InsertOrder(new InsertOrderField()
                                         {
                                             InstrumentId = param.InstrumentId,
                                             OrderSide = param.OrderSide,
                                             Price = param.Price,
                                             Volume = tmpOrderVolume
-                                        });
+                                        }));
                                     }
                                 }
                                 else
                                 {
-                                    account.InsertOrder(new InsertOrderField()
+                                    subResultBag.Add(account.InsertOrder(new InsertOrderField()
                                     {
                                         InstrumentId = param.InstrumentId,
                                         OrderSide = param.OrderSide,
                                         Price = param.Price,
                                         Volume = volume
-                                    });
+                                    }));
                                 }
-                            });
+                            }));
 
                             applyVolume -= volume;
                         }
@@ -538,6 +541,28 @@ namespace Belmevel.TradeClient
             }
 
             InsertOrderResult result = new InsertOrderResult();
+            try
+            {
+                Task.WaitAll(subOrderTaskList.ToArray());
+            }
+            catch (AggregateException ex)
+            {
+                result.SetErrorInfo(TransactionErrorCode.SubmitOrderFail, ex.InnerException.Message);
+                return result;
+            }
+
+            if (subResultBag.IsEmpty)
+            {
+                result.SetErrorInfo(TransactionErrorCode.InvalidOrderVolume, "");
+                return result;
+            }
+
+            InsertOrderResult failedResult = subResultBag.FirstOrDefault(subResult => !subResult.IsOK);
+            if (failedResult != null)
+            {
+                return failedResult;
+            }
+
             result.SetErrorInfo(TransactionErrorCode.Success, "");
             return result;
         }

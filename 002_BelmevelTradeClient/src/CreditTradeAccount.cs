@@ -12,7 +12,7 @@ namespace Belmevel.TradeClient
         {
             get
             {
-                return false;
+                return true;
             }
         }
 

@@ -161,6 +161,14 @@ namespace Belmevel.TradeClient {
                     insightMdHandler = null;
                 }
             }
+            else if (mdSouceType_ == MDSourceType.MDSourceTora)
+            {
+                if (toraMdHandler != null)
+                {
+                    toraMdHandler.Release();
+                    toraMdHandler = null;
+                }
+            }
             else
             {
                 if (qqMdHandler != null)
@@ -193,13 +201,21 @@ namespace Belmevel.TradeClient {
                 // itself by the interval.
                 if (handler.subscribedInstrumentIdSet.Count > 0)
                 {
-                    List<TickData> tickDatas = await handler.qqMdHandler.GetHttpQuotesAsync(handler.subscribedInstrumentIdSet.Keys.ToList());
-                    foreach (TickData tickData in tickDatas)
+                    try
                     {
-                        handler.marketDataDict_[tickData.InstrumentId] = tickData;
+                        List<TickData> tickDatas = await handler.qqMdHandler.GetHttpQuotesAsync(handler.subscribedInstrumentIdSet.Keys.ToList());
+                        foreach (TickData tickData in tickDatas)
+                        {
+                            handler.marketDataDict_[tickData.InstrumentId] = tickData;
 
-                        // 更新到界面
-                        handler.TickDataUpdated?.Invoke(tickData);
+                            // 更新到界面
+                            handler.TickDataUpdated?.Invoke(tickData);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failed round is logged and the next one is tried after the interval.
+                        handler.logger_.Error(ex, $"{nameof(MarketDataHandler)}|{nameof(QQThreadProcess)}: quote request failed");
                     }
                 }
 

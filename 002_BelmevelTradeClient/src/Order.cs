@@ -344,7 +344,7 @@ namespace Belmevel.TradeClient
             }
 
             bool bRet = false;
-            if (!HasValidMarketId)
+            if (!HasValidMarketId && OrderIdDefinition.IsValidMarketId(orderData.MarketId))
             {
                 bRet = true;
                 marketId_ = orderData.MarketId;

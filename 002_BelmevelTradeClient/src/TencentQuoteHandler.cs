@@ -138,6 +138,9 @@ namespace Belmevel.TradeClient
             }
             catch (Exception)
             {
+                // A failed request or an unreadable reply fails the whole batch, so the caller
+                // learns that quotes are missing.
+                throw;
             }
 
             return mdList;

@@ -756,6 +756,7 @@ namespace Belmevel.TradeClient
                         {
                             position.InstrumentName = td.InstrumentName;
                             Utils.AddInstrumentName(position.InstrumentId, position.InstrumentName);
+                            AddUpdatedData(updatedDataDict, position);
                         }
                         else
                         {
@@ -1370,6 +1371,7 @@ namespace Belmevel.TradeClient
 
                 case OrderSideType.Sell:
                 case OrderSideType.SellShort:
+                case OrderSideType.ETFRedeem:
                 case OrderSideType.OTCRedeem:
                     return "s";
 

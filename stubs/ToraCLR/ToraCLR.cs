@@ -116,5 +116,10 @@ namespace ToraCLR
         {
             frontClient_.Unsubscribe(field.InstrumentID);
         }
+
+        public void Release()
+        {
+            frontClient_?.Release();
+        }
     }
 }

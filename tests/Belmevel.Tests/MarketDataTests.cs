@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Belmevel.BaseLib;
@@ -169,6 +171,31 @@ namespace Belmevel.Tests
             Assert.Equal(9.9, tick.PreClosePrice);
             Assert.Equal(9000, tick.AskVolume1);
             Assert.Equal(8.91, tick.LowerLimitPrice);
+        }
+
+        /// <summary>
+        /// With the quote host unreachable the batch fails to its caller, and the polling loop
+        /// logs it and goes on instead of ending the process.
+        /// </summary>
+        [Fact]
+        public async Task WebQuotesWhenTheHostIsUnreachable()
+        {
+            var proxy = HttpClient.DefaultProxy;
+            HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:1");
+            try
+            {
+                await Assert.ThrowsAsync<HttpRequestException>(() => new TencentQuoteHandler().GetHttpQuotesAsync(new List<string> { "600000.SH" }));
+                Start("qq");
+                handler_.SubscribeMarketData("600000.SH");
+                Thread.Sleep(2500);
+                handler_.UnSubscribeMarketData("600000.SH");
+                Assert.Equal(0, tickCount_);
+            }
+            finally
+            {
+                Stop();
+                HttpClient.DefaultProxy = proxy;
+            }
         }
     }
 }

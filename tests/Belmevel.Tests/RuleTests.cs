@@ -84,6 +84,7 @@ namespace Belmevel.Tests
         public void OrderTransactions()
         {
             var order = NewOrder(9003, price: 0);
+            order.OnTransaction(Report("", OrderStatusType.Submitted, 0));
             Assert.True(order.OnTransaction(Report("m3", OrderStatusType.PartTraded, 200)));
             Assert.Equal(10.0, order.OrderPrice);
             Assert.Equal("m3", order.MarketId);

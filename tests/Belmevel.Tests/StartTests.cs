@@ -40,6 +40,12 @@ namespace Belmevel.Tests
             List<List<int>> NewVolumes() => subAccountList.Select((account, i) => account.GetAllLocalOrderList()
                 .Where(order => !before[i].Contains(order.LocalId)).OrderBy(order => order.LocalId).Select(order => order.InitVolume).ToList()).ToList();
             ServerFixture.WaitFor(() => NewVolumes().Sum(list => list.Count) >= expectedOrderCount);
+            // The resting orders are cancelled so that the broker's cash and volume serve the next test.
+            foreach (var account in subAccountList)
+            {
+                account.BatchCancelOrders(account.GetAllLocalOrderList().Where(order => !order.IsSettled)
+                    .Select(order => new CancelOrderField { AccountId = order.AccountId, TargetLocalId = order.LocalId, TargetMarketId = order.MarketId }).ToList());
+            }
             return NewVolumes();
         }
 
@@ -87,6 +93,11 @@ namespace Belmevel.Tests
             var volumes = ComboInsert(OrderSideType.Sell, "000001.SZ", 13.0, 1550, 2);
             Assert.Equal(new List<int> { 1050 }, volumes[0]);
             Assert.Equal(new List<int> { 500 }, volumes[1]);
+
+            // Every share rounds to nothing: no sub-order is sent and the combo order is refused.
+            var combo = MakeCombo(ServerFixture.Account("50001"), ServerFixture.Account("50002"));
+            var result = combo.InsertOrder(new InsertOrderField { InstrumentId = "000001.SZ", OrderSide = OrderSideType.Sell, Price = 13.0, Volume = 50 });
+            Assert.Equal(TransactionErrorCode.InvalidOrderVolume, result.ErrorInfo.ErrorCode);
         }
 
         [Fact]
@@ -109,6 +120,7 @@ namespace Belmevel.Tests
         {
             var credit = ServerFixture.Account("30001");
             Assert.IsType<CreditTradeAccount>(credit);
+            Assert.True(credit.IsCreditEnabled);
             var field = new InsertOrderField { InstrumentId = "600000.SH", OrderSide = OrderSideType.Short, Price = 10.0, Volume = 100 };
             var result = credit.InsertOrder(field);
             Assert.True(result.IsOK);
@@ -125,7 +137,8 @@ namespace Belmevel.Tests
             var handler = TradingDataHandler.Instance;
             handler.SaveTradingData(true);
             var task = new T0TaskRecord { BrokerName = "demo", AccountNo = "40001", InstrumentId = "600000.SH", Direction = "b", TaskVolume = 300, StrategyName = "overnight" };
-            File.WriteAllText(ServerFixture.DataFilePath("task"), JsonConvert.SerializeObject(new[] { task }));
+            var redeemTask = new T0TaskRecord { BrokerName = "demo", AccountNo = "40001", InstrumentId = "510300.SH", Direction = "s", TaskVolume = 200, StrategyName = "overnight" };
+            File.WriteAllText(ServerFixture.DataFilePath("task"), JsonConvert.SerializeObject(new[] { task, redeemTask }));
             ConfigCenter.Instance.IsTaskMode = true;
             try
             {
@@ -137,6 +150,7 @@ namespace Belmevel.Tests
                 Assert.Equal(300, validVolume);
                 Assert.False(account.CheckPreRiskVolume("600000.SH", OrderSideType.Sell, out validVolume, 10.0, 100));
                 Assert.Equal(0, validVolume);
+                Assert.True(account.CheckPreRiskVolume("510300.SH", OrderSideType.ETFRedeem, out validVolume, 4.0, 200));
                 Assert.True(account.GetPosition("600000.SH").IsOvernight);
             }
             finally
