@@ -10,6 +10,6 @@ server=$!
 trap 'kill $server' EXIT
 sleep 1
 mkdir -p run
-config=$(realpath "${1:-002_BelmevelTradeClient/config.json}")
+config=$(realpath "${1:-TradeClient/config.json}")
 cd run
-http_proxy=http://127.0.0.1:18620 dotnet ../002_BelmevelTradeClient/bin/Debug/net10.0/Belmevel.TradeClient.dll "$config"
+http_proxy=http://127.0.0.1:18620 dotnet ../TradeClient/bin/Debug/net10.0/Belmevel.TradeClient.dll "$config"
