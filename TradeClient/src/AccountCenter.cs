@@ -106,7 +106,7 @@ namespace Belmevel.TradeClient
 
             // Holds accounts whose logins are in flight; they are registered only after all of
             // them report IsLogin.
-            List<TradeAccount> tasks = new List<TradeAccount>();
+            List<TradeAccount> loginAccounts = new List<TradeAccount>();
             string errorMsg = "";
             // Ids already in the dictionary are skipped, so repeated or duplicate ids start at
             // most one login.
@@ -127,7 +127,7 @@ namespace Belmevel.TradeClient
                     {
                         accountConfig.FrontConfig = configCenter.GetSpecificApiConfig("iwin", accountConfig.AccountInformation.BrokerName, accountConfig.AccountInformation.AccountNo, "内网");
                     }
-                    tasks.Add(account);
+                    loginAccounts.Add(account);
                     // Logins run in parallel; a failure only records errorMsg, so the wait loop
                     // below is what surfaces it.
                     Task.Run(() =>
@@ -148,7 +148,7 @@ namespace Belmevel.TradeClient
 
             // Blocks the calling thread until every account is logged in; polled every 100 ms, it
             // throws as soon as any login has recorded an error.
-            while (tasks.Any(i => !i.IsLogin))
+            while (loginAccounts.Any(i => !i.IsLogin))
             {
                 Thread.Sleep(100);
                 if (!string.IsNullOrEmpty(errorMsg))
@@ -157,7 +157,7 @@ namespace Belmevel.TradeClient
                 }
             }
 
-            foreach (var account in tasks)
+            foreach (var account in loginAccounts)
             {
                 AddNewAccount(account);
             }

@@ -494,11 +494,11 @@ namespace Belmevel.TradeClient
                                 if (config.EnableAutoSplitOrder && Order.CheckCanSplitOrder(param.OrderSide)
                                     && config.AutoSplitOrderNumber >= minVolume && volume > config.AutoSplitOrderNumber)
                                 {
-                                    int tmpOrderVolume = volume;
+                                    int remainOrderVolume = volume;
                                     // Sends full chunks while at least one lot would remain. With
                                     // a chunk of 300, a lot of 100 and a volume of 700, this gives
                                     // 300, 300 and 100.
-                                    while (tmpOrderVolume - config.AutoSplitOrderNumber >= minVolume)
+                                    while (remainOrderVolume - config.AutoSplitOrderNumber >= minVolume)
                                     {
                                         subResultBag.Add(account.InsertOrder(new InsertOrderField()
                                         {
@@ -508,17 +508,17 @@ namespace Belmevel.TradeClient
                                             Volume = config.AutoSplitOrderNumber
                                         }));
 
-                                        tmpOrderVolume -= config.AutoSplitOrderNumber;
+                                        remainOrderVolume -= config.AutoSplitOrderNumber;
                                     }
 
-                                    if (tmpOrderVolume > 0)
+                                    if (remainOrderVolume > 0)
                                     {
                                         subResultBag.Add(account.InsertOrder(new InsertOrderField()
                                         {
                                             InstrumentId = param.InstrumentId,
                                             OrderSide = param.OrderSide,
                                             Price = param.Price,
-                                            Volume = tmpOrderVolume
+                                            Volume = remainOrderVolume
                                         }));
                                     }
                                 }
@@ -575,7 +575,7 @@ namespace Belmevel.TradeClient
         {
             int delegateVolume = param.Volume;
             int weightSum = 0;
-            Dictionary<string, int> tmpDict = ConfigCenter.Instance.PreferenceConfigSection.ComboOrderCustomConfigWeightSet;
+            Dictionary<string, int> weightDict = ConfigCenter.Instance.PreferenceConfigSection.ComboOrderCustomConfigWeightSet;
             Dictionary<string, List<int>> applyDict = new Dictionary<string, List<int>>();
             List<TradeAccount> resultSet;
             // Only one exclusion applies: the ST check takes precedence over the bond check.
@@ -595,7 +595,7 @@ namespace Belmevel.TradeClient
             foreach (TradeAccount account in resultSet)
             {
                 string subId = account.AccountId;
-                if (tmpDict.ContainsKey(subId))
+                if (weightDict.ContainsKey(subId))
                 {
                     Position position = account.GetPosition(param.InstrumentId);
                     // list[0]: 压力限制下的最大可交易量
@@ -605,7 +605,7 @@ namespace Belmevel.TradeClient
                     subList.Add(subMaxVol);
                     subList.Add(0);
                     applyDict[subId] = subList;
-                    weightSum += tmpDict[subId];
+                    weightSum += weightDict[subId];
                 }
             }
 
@@ -616,7 +616,7 @@ namespace Belmevel.TradeClient
                 // With a zero weight sum every share stays 0, so nothing is sent.
                 if (weightSum > 0)
                 {
-                    weight = 1.0 * tmpDict[kv.Key] / weightSum;
+                    weight = 1.0 * weightDict[kv.Key] / weightSum;
                 }
 
                 // Truncation can leave part of the volume unassigned. Weights of 1:1:1 on 100 give

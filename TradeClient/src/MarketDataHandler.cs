@@ -60,7 +60,7 @@ namespace Belmevel.TradeClient {
         internal ConcurrentDictionary<string, TickData> marketDataDict_ = new ConcurrentDictionary<string, TickData>();
         private readonly ConcurrentDictionary<string, int> subscribedInstrumentIdSet = new ConcurrentDictionary<string, int>();
 
-        private MDSourceType mdSouceType_;
+        private MDSourceType mdSourceType_;
         private string lineName_;
 
         private Logger logger_;
@@ -106,17 +106,17 @@ namespace Belmevel.TradeClient {
 
             if (preferenceConfig.MdSourceName == "insight")
             {
-                mdSouceType_ = MDSourceType.MDSourceInsight;
+                mdSourceType_ = MDSourceType.MDSourceInsight;
                 InitInsightMd();
             }
             else if (preferenceConfig.MdSourceName == "tora")
             {
-                mdSouceType_ = MDSourceType.MDSourceTora;
+                mdSourceType_ = MDSourceType.MDSourceTora;
                 InitToraMd();
             }
             else
             {
-                mdSouceType_ = MDSourceType.MDSourceQq;
+                mdSourceType_ = MDSourceType.MDSourceQq;
             }
 
             // The web quote handler is created for every source, so QqQuoteHandler is never null
@@ -132,7 +132,7 @@ namespace Belmevel.TradeClient {
         {
             isWorking = true;
 
-            if (mdSouceType_ == MDSourceType.MDSourceQq)
+            if (mdSourceType_ == MDSourceType.MDSourceQq)
             {
                 // Only the web quote source needs a polling thread. The other sources push ticks
                 // through their callbacks.
@@ -145,7 +145,7 @@ namespace Belmevel.TradeClient {
         {
             isWorking = false;
 
-            if (mdSouceType_ == MDSourceType.MDSourceInsight)
+            if (mdSourceType_ == MDSourceType.MDSourceInsight)
             {
                 if (insightMdHandler != null)
                 {
@@ -161,7 +161,7 @@ namespace Belmevel.TradeClient {
                     insightMdHandler = null;
                 }
             }
-            else if (mdSouceType_ == MDSourceType.MDSourceTora)
+            else if (mdSourceType_ == MDSourceType.MDSourceTora)
             {
                 if (toraMdHandler != null)
                 {
@@ -312,7 +312,7 @@ namespace Belmevel.TradeClient {
                 szExchangeId = "SZ";
             }
 
-            if (mdSouceType_ == MDSourceType.MDSourceInsight)
+            if (mdSourceType_ == MDSourceType.MDSourceInsight)
             {
                 InsightSpecificInstrumentField reqField = new InsightSpecificInstrumentField();
                 // Only the first six characters go to the feed, so the id must be at least six
@@ -321,7 +321,7 @@ namespace Belmevel.TradeClient {
                 reqField.ExchangeID = szExchangeId;
                 insightMdHandler.SubscribeMarketData(reqField);
             }
-            else if (mdSouceType_ == MDSourceType.MDSourceTora)
+            else if (mdSourceType_ == MDSourceType.MDSourceTora)
             {
                 ToraSpecificInstrumentField reqField = new ToraSpecificInstrumentField();
                 reqField.InstrumentID = instrumentId.Substring(0, 6);
@@ -369,7 +369,7 @@ namespace Belmevel.TradeClient {
                     szExchangeId = "SZ";
                 }
 
-                if (mdSouceType_ == MDSourceType.MDSourceInsight)
+                if (mdSourceType_ == MDSourceType.MDSourceInsight)
                 {
                     InsightSpecificInstrumentField reqField = new InsightSpecificInstrumentField();
                     reqField.InstrumentID = instrumentId.Substring(0, 6);
@@ -377,7 +377,7 @@ namespace Belmevel.TradeClient {
 
                     insightMdHandler.UnsubscribeMarketData(reqField);
                 }
-                else if (mdSouceType_ == MDSourceType.MDSourceTora)
+                else if (mdSourceType_ == MDSourceType.MDSourceTora)
                 {
                     ToraSpecificInstrumentField reqField = new ToraSpecificInstrumentField();
                     reqField.InstrumentID = instrumentId.Substring(0, 6);
@@ -396,7 +396,7 @@ namespace Belmevel.TradeClient {
             // throws if refresh_interval is missing.
             qqRefreshInterval = (int)((JToken)detailInfo).SelectToken(path: "refresh_interval");
 
-            if (mdSouceType_ == MDSourceType.MDSourceQq)
+            if (mdSourceType_ == MDSourceType.MDSourceQq)
             {
                 MdWorkingStatus = MdStatus.kOK;
             }

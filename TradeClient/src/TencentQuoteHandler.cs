@@ -11,7 +11,7 @@ namespace Belmevel.TradeClient
 {
     public class TencentQuoteHandler
     {
-        class MyHttpClientHandler : HttpClientHandler
+        class GbkCharsetHttpClientHandler : HttpClientHandler
         {
             protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
             {
@@ -34,7 +34,7 @@ namespace Belmevel.TradeClient
 
         public TencentQuoteHandler()
         {
-            httpClient = new HttpClient(new MyHttpClientHandler());
+            httpClient = new HttpClient(new GbkCharsetHttpClientHandler());
         }
 
         public async Task<List<TickData>> GetHttpQuotesAsync(List<string> instrumentIdList)

@@ -111,7 +111,7 @@ namespace Belmevel.TradeClient
         protected bool isRefreshing_ = false;
         protected bool isInitRefresh_ = true;
 
-        protected Dictionary<string, T0Task> tOTaskMap_ = null;// uniqueId(参见T0Task.MakeUniqueId())@T0Task
+        protected Dictionary<string, T0Task> t0TaskMap_ = null;// uniqueId(参见T0Task.MakeUniqueId())@T0Task
         protected HashSet<string> taskInstrumentSet_ = null; // 标的
 
         protected TradingDataHandler TradingDataHandler;
@@ -1040,10 +1040,10 @@ namespace Belmevel.TradeClient
                             // 1000 and selling 300 gives 1500 - 1000 + 300 = 800. A negative
                             // result means the broker data is inconsistent, so the initial volume
                             // is left unset and the next refresh tries again.
-                            var geuinitVolume = totalVolume - buyAmount + sellAmount;
-                            if (geuinitVolume >= 0)
+                            var initVolume = totalVolume - buyAmount + sellAmount;
+                            if (initVolume >= 0)
                             {
-                                position.SetupInitVolume(geuinitVolume);
+                                position.SetupInitVolume(initVolume);
                             }
                         }
 
@@ -1394,18 +1394,18 @@ namespace Belmevel.TradeClient
             // Task keys come from T0Task.UniqueId. A duplicate key is overwritten by the later
             // task.
             taskInstrumentSet_ = new HashSet<string>();
-            tOTaskMap_ = new Dictionary<string, T0Task>();
+            t0TaskMap_ = new Dictionary<string, T0Task>();
             var taskObjArray = TradingDataHandler.GetAccountTask(this.accountId_);
             foreach (var taskObj in taskObjArray)
             {
-                this.tOTaskMap_[taskObj.UniqueId] = taskObj;
+                this.t0TaskMap_[taskObj.UniqueId] = taskObj;
                 taskInstrumentSet_.Add(taskObj.InstrumentId);
             }
         }
 
         public T0Task GetT0TraderTask(string instrumentId, OrderSideType side)
         {
-            if (!TradingDataHandler.IsTaskMode || null == this.tOTaskMap_)
+            if (!TradingDataHandler.IsTaskMode || null == this.t0TaskMap_)
             {
                 return null;
             }
@@ -1413,7 +1413,7 @@ namespace Belmevel.TradeClient
             // The key has to match how T0Task builds UniqueId. Sides with no direction map to an
             // empty direction.
             var taskIndex = T0Task.MakeUniqueId(AccountId, instrumentId, GetT0TaskDirection(side));
-            return !this.tOTaskMap_.TryGetValue(taskIndex, out var taskObj) ? null : taskObj;
+            return !this.t0TaskMap_.TryGetValue(taskIndex, out var taskObj) ? null : taskObj;
         }
 
         #endregion 任务交易模式
