@@ -390,8 +390,7 @@ namespace Belmevel.TradeApiProtocol
         public int LocalId = -1; //本次委托编号
         public int TargetLocalId = -1; //待撤销的订单的委托编号
         /// <summary>
-        /// The id the market assigned to the order being cancelled. The comment on this line says
-        /// it is used for Shenzhen orders.
+        /// The id the market assigned to the order being cancelled.
         /// </summary>
         public string TargetMarketId = "-1"; //在深圳的时候需要使用此编号
     };

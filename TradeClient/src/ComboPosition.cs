@@ -94,8 +94,7 @@ namespace Belmevel.TradeClient
 
         private Position GetSubPosition(string accountId)
         {
-            Position position = null;
-            _ = subPositionDict.TryGetValue(accountId, out position);
+            subPositionDict.TryGetValue(accountId, out Position position);
             return position;
         }
 

@@ -34,13 +34,11 @@ namespace Belmevel.TradeClient
         {
             get
             {
-                double apply = subAccountList_.Aggregate(0.0, (sum, x) =>
+                return subAccountList_.Aggregate(0.0, (sum, x) =>
                 {
                     sum += x.Balance;
                     return sum;
                 });
-
-                return apply;
             }
         }
 
@@ -52,7 +50,7 @@ namespace Belmevel.TradeClient
         {
             get
             {
-                double apply = subAccountList_.Aggregate(0.0, (sum, x) =>
+                return subAccountList_.Aggregate(0.0, (sum, x) =>
                 {
                     double subacc = x.AvailableCash;
                     if (subacc > 0)
@@ -62,8 +60,6 @@ namespace Belmevel.TradeClient
 
                     return sum;
                 });
-
-                return apply;
             }
         }
 
@@ -73,7 +69,7 @@ namespace Belmevel.TradeClient
         /// </summary>
         public override double GetTaskAvailableCash(string instrumentId = null)
         {
-            double apply = subAccountList_.Aggregate(0.0, (sum, x) =>
+            return subAccountList_.Aggregate(0.0, (sum, x) =>
             {
                 double subacc = x.GetTaskAvailableCash(instrumentId);
                 if (subacc > 0)
@@ -83,15 +79,13 @@ namespace Belmevel.TradeClient
 
                 return sum;
             });
-
-            return apply;
         }
 
         public override double FrozenCash
         {
             get
             {
-                double apply = subAccountList_.Aggregate(0.0, (sum, x) =>
+                return subAccountList_.Aggregate(0.0, (sum, x) =>
                 {
                     double subacc = x.FrozenCash;
                     if (subacc > 0)
@@ -101,8 +95,6 @@ namespace Belmevel.TradeClient
 
                     return sum;
                 });
-
-                return apply;
             }
         }
 
@@ -110,7 +102,7 @@ namespace Belmevel.TradeClient
         {
             get
             {
-                double apply = subAccountList_.Aggregate(0.0, (sum, x) =>
+                return subAccountList_.Aggregate(0.0, (sum, x) =>
                 {
                     double subacc = x.TotalAsset;
                     if (subacc > 0)
@@ -120,8 +112,6 @@ namespace Belmevel.TradeClient
 
                     return sum;
                 });
-
-                return apply;
             }
         }
 
@@ -129,7 +119,7 @@ namespace Belmevel.TradeClient
         {
             get
             {
-                double apply = subAccountList_.Aggregate(0.0, (sum, x) =>
+                return subAccountList_.Aggregate(0.0, (sum, x) =>
                 {
                     double subacc = x.MarketCap;
                     if (subacc > 0)
@@ -139,8 +129,6 @@ namespace Belmevel.TradeClient
 
                     return sum;
                 });
-
-                return apply;
             }
         }
 
@@ -152,7 +140,7 @@ namespace Belmevel.TradeClient
         {
             get
             {
-                double apply = subAccountList_.Aggregate(0.0, (sum, x) =>
+                return subAccountList_.Aggregate(0.0, (sum, x) =>
                 {
                     double subacc = x.T0Profit;
                     if (subacc > 0)
@@ -162,8 +150,6 @@ namespace Belmevel.TradeClient
 
                     return sum;
                 });
-
-                return apply;
             }
         }
 
@@ -174,7 +160,7 @@ namespace Belmevel.TradeClient
         {
             get
             {
-                double apply = subAccountList_.Aggregate(0.0, (sum, x) =>
+                return subAccountList_.Aggregate(0.0, (sum, x) =>
                 {
                     double subacc = x.FloatingProfit;
                     if (subacc > 0)
@@ -184,8 +170,6 @@ namespace Belmevel.TradeClient
 
                     return sum;
                 });
-
-                return apply;
             }
         }
 

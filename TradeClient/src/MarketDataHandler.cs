@@ -136,7 +136,7 @@ namespace Belmevel.TradeClient {
             {
                 // Only the web quote source needs a polling thread. The other sources push ticks
                 // through their callbacks.
-                Thread mdThread = new Thread(() => MarketDataHandler.QQThreadProcess(this));
+                Thread mdThread = new Thread(() => QQThreadProcess(this));
                 mdThread.Start();
             }
         }
@@ -174,7 +174,7 @@ namespace Belmevel.TradeClient {
                 if (qqMdHandler != null)
                 {
                     // 等待通讯线程处理完收尾
-                    System.Threading.Thread.Sleep(qqRefreshInterval);
+                    Thread.Sleep(qqRefreshInterval);
 
                     qqMdHandler = null;
                 }
@@ -246,7 +246,7 @@ namespace Belmevel.TradeClient {
 
             // There is one cache file per trading date, named yyyyMMdd.txt, and each save
             // overwrites that day's file.
-            string szDate = currentTradingDate_.ToString(format: "yyyyMMdd");
+            string szDate = currentTradingDate_.ToString("yyyyMMdd");
             try
             {
                 using (StreamWriter sw = File.CreateText(Path.Combine(szSaveDataDir, szDate + ".txt")))
@@ -263,7 +263,7 @@ namespace Belmevel.TradeClient {
         private void LoadMdData()
         {
             string szSaveDataDir = GetMdDirectoryPath();
-            szSaveDataDir = Path.Combine(szSaveDataDir, currentTradingDate_.ToString(format: "yyyyMMdd") + ".txt");
+            szSaveDataDir = Path.Combine(szSaveDataDir, currentTradingDate_.ToString("yyyyMMdd") + ".txt");
 
             try
             {
@@ -394,7 +394,7 @@ namespace Belmevel.TradeClient {
             JObject detailInfo = JObject.Parse(ConfigCenter.Instance.QqApiConfig.DetailInfo);
             // The interval is in milliseconds because it is passed to Thread.Sleep. The cast
             // throws if refresh_interval is missing.
-            qqRefreshInterval = (int)((JToken)detailInfo).SelectToken(path: "refresh_interval");
+            qqRefreshInterval = (int)detailInfo.SelectToken("refresh_interval");
 
             if (mdSourceType_ == MDSourceType.MDSourceQq)
             {
@@ -419,15 +419,15 @@ namespace Belmevel.TradeClient {
                 field.UserID = e.AccountInformation.AccountNo;
 
                 JObject jsonObject = JObject.Parse(e.AccountInformation.DetailInfo);
-                field.Password = (string)((JToken)jsonObject).SelectToken(path: "password");
+                field.Password = (string)jsonObject.SelectToken("password");
 
                 // 前置配置
                 jsonObject = JObject.Parse(e.FrontConfig.DetailInfo);
-                JToken lineFrontInfo = ((JToken)jsonObject).SelectToken(path: lineName_);
+                JToken lineFrontInfo = jsonObject.SelectToken(lineName_);
                 if (lineFrontInfo != null)
                 {
-                    field.ClientIPAddress = lineFrontInfo.SelectToken(path: "ip").ToString();
-                    field.Port = (int)lineFrontInfo.SelectToken(path: "port");
+                    field.ClientIPAddress = lineFrontInfo.SelectToken("ip").ToString();
+                    field.Port = (int)lineFrontInfo.SelectToken("port");
                 }
 
                 // The status is set before the request because the login callbacks set it to kOK
@@ -441,7 +441,7 @@ namespace Belmevel.TradeClient {
                     // fires. If no callback arrives, the wait never ends.
                     while (MdWorkingStatus == MdStatus.kReqLogin)
                     {
-                        System.Threading.Thread.Sleep(100);
+                        Thread.Sleep(100);
                     }
 
                     // The loop stops at the first account that logs in. After a failure it moves
@@ -517,7 +517,7 @@ namespace Belmevel.TradeClient {
                 tickData.InstrumentId = Utils.NormalizeShanghaiInstrumentId(tickData.InstrumentId);
 
                 // 深交所投研库单位 股/手， 上交所投研则是 张/手; 为了兼用
-                if (Utils.IsBondInstrument(instrumentId: tickData.InstrumentId))
+                if (Utils.IsBondInstrument(tickData.InstrumentId))
                 {
                     // Shanghai bond volumes are multiplied by ten so they share the Shenzhen unit.
                     // For example, an ask volume of 5 becomes 50. Shanghai non-bond volumes and
@@ -600,7 +600,7 @@ namespace Belmevel.TradeClient {
 
                 ToraConfigField field = new ToraConfigField();
 
-                JToken broadcastJToken = ((JToken)frontConfigJsonObject).SelectToken(path: "broadcast");
+                JToken broadcastJToken = frontConfigJsonObject.SelectToken("broadcast");
                 if (broadcastJToken != null)
                 {
                     field.Broadcast = bool.Parse(broadcastJToken.ToString());
@@ -610,17 +610,17 @@ namespace Belmevel.TradeClient {
 
                 // The host is always the first entry under "md" then "dianxin", whatever line
                 // lineName_ selected. Any missing key here throws.
-                field.Host = ((JToken)frontConfigJsonObject).SelectToken(path: "md").SelectToken(path: "dianxin").ToArray()[0].ToString();
+                field.Host = frontConfigJsonObject.SelectToken("md").SelectToken("dianxin").ToArray()[0].ToString();
                 field.UserID = e.AccountInformation.AccountNo;
 
-                field.DepartmentID = ((JToken)detailInfoJsonObject).SelectToken(path: "department_id").ToString();
-                field.InnerIPAddress = ((JToken)detailInfoJsonObject).SelectToken(path: "inner_ip").ToString();
-                field.MacAddress = ((JToken)detailInfoJsonObject).SelectToken(path: "mac").ToString();
-                field.Mobile = ((JToken)detailInfoJsonObject).SelectToken(path: "mobile").ToString();
-                field.OuterIPAddress = ((JToken)detailInfoJsonObject).SelectToken(path: "outer_ip").ToString();
-                field.Password = ((JToken)detailInfoJsonObject).SelectToken(path: "password").ToString();
-                field.TerminalInfo = ((JToken)detailInfoJsonObject).SelectToken(path: "terminal_info").ToString();
-                field.UserProductInfo = ((JToken)detailInfoJsonObject).SelectToken(path: "user_product_info").ToString();
+                field.DepartmentID = detailInfoJsonObject.SelectToken("department_id").ToString();
+                field.InnerIPAddress = detailInfoJsonObject.SelectToken("inner_ip").ToString();
+                field.MacAddress = detailInfoJsonObject.SelectToken("mac").ToString();
+                field.Mobile = detailInfoJsonObject.SelectToken("mobile").ToString();
+                field.OuterIPAddress = detailInfoJsonObject.SelectToken("outer_ip").ToString();
+                field.Password = detailInfoJsonObject.SelectToken("password").ToString();
+                field.TerminalInfo = detailInfoJsonObject.SelectToken("terminal_info").ToString();
+                field.UserProductInfo = detailInfoJsonObject.SelectToken("user_product_info").ToString();
 
                 // The login sequence runs through callbacks: connecting the front triggers
                 // OnToraRspFrontConnect, which requests login, and the login callback then ends
@@ -632,7 +632,7 @@ namespace Belmevel.TradeClient {
 
                 while (MdWorkingStatus == MdStatus.kReqLogin)
                 {
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                 }
 
                 if (MdWorkingStatus == MdStatus.kOK)
@@ -717,7 +717,7 @@ namespace Belmevel.TradeClient {
                 tickData.InstrumentId = Utils.NormalizeShanghaiInstrumentId(tickData.InstrumentId);
 
                 // 深交所投研库单位 股/手， 上交所投研则是 张/手; 为了兼容
-                if (Utils.IsBondInstrument(instrumentId: tickData.InstrumentId))
+                if (Utils.IsBondInstrument(tickData.InstrumentId))
                 {
                     // This is the same tenfold scaling as the Insight path, so both feeds store
                     // bond volumes in one unit. For example, a bid volume of 12 becomes 120.

@@ -1,4 +1,3 @@
-using Belmevel;
 using Belmevel.BaseLib;
 using Belmevel.TradeApiProtocol;
 using System;
@@ -29,7 +28,7 @@ namespace Belmevel.TradeClient
             }
         }
 
-        protected System.Net.Http.HttpClient httpClient;
+        protected HttpClient httpClient;
         protected bool isFetchingHttpQuote;
 
         public TencentQuoteHandler()

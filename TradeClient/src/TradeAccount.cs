@@ -1247,7 +1247,7 @@ namespace Belmevel.TradeClient
             }
             if (Utils.CheckEmpty(orderResults))
             {
-                logger_.Trace($"{nameof(TradeAccount)}|{nameof(RefreshOrderResult)}|{accountId_}: orderResults size => {0}");
+                logger_.Trace($"{nameof(TradeAccount)}|{nameof(RefreshOrderResult)}|{accountId_}: orderResults size => 0");
                 return;
             }
 
